@@ -1,0 +1,7 @@
+namespace JavaDependencies
+{
+    class CONSTANT_POOL_ENTRY
+    {
+        public byte tag;
+    }
+}
