@@ -84,7 +84,7 @@ namespace JavaDependencies
                             ushort name_index = cls.name_index;
                             UTF8_INFO utf8_info = (UTF8_INFO)cp_entries[name_index - 1];
                             string className = Encoding.ASCII.GetString(utf8_info.bytes);
-                            string classFile = Path.Combine(libraryDirName, className.Replace('/', '\\')) + ".class";
+                            string classFile = Path.Combine(libraryDirName, className.Replace('/', Path.DirectorySeparatorChar)) + ".class";
                             if (IsInsideDirectory(libraryDirName, classFile) && File.Exists(classFile) && !className.Equals(jcf.GetClassName())) //ignore self-reference
                             {
                                 bool headerWritten = false;
@@ -155,7 +155,7 @@ namespace JavaDependencies
                 if (needed_classFile.StartsWith(libraryDirName))
                 {
                     string target_classFile = needed_classFile.Substring(libraryDirName.Length);
-                    if (target_classFile.StartsWith("\\"))
+                    if (target_classFile.StartsWith(Path.DirectorySeparatorChar))
                         target_classFile = target_classFile.Substring(1);
                     string target_path = Path.Combine(projectDir, target_classFile);
                     double sizeKb = 0;

@@ -1,0 +1,9 @@
+package com.acme.util;
+
+public class Deep
+{
+    public static String trim(String s)
+    {
+        return s.trim();
+    }
+}
