@@ -131,8 +131,11 @@ namespace JavaDependencies
                             ushort reference_index = (ushort)IPAddress.HostToNetworkOrder(reader.ReadInt16());  //2
                             break;
                         case 16://MethodType_info
+                        case 19://Module_info
+                        case 20://Package_info
                             ushort descriptor_index2 = (ushort)IPAddress.HostToNetworkOrder(reader.ReadInt16());
                             break;
+                        case 17://Dynamic_info
                         case 18://InvokeDynamic_info
                             ushort bootstrap_method_attr_index = (ushort)IPAddress.HostToNetworkOrder(reader.ReadInt16());
                             ushort name_and_type_index2 = (ushort)IPAddress.HostToNetworkOrder(reader.ReadInt16());

@@ -7,7 +7,7 @@ using Xunit;
 namespace JavaDependencies.Tests
 {
     // Each test starts the built program as its own process: it keeps its state in static fields and unpacks into the one temp/ beside itself.
-    // data/library.jar holds the classes compiled from data/library/**/*.java; data/project/app/*.class are compiled from the .java beside them.
+    // data/library.jar holds the classes compiled from data/library/**/*.java; data/project/**/*.class are compiled from the .java beside them.
     public class ProgramTests
     {
         static readonly string DataDir = Path.Combine(AppContext.BaseDirectory, "data");
@@ -17,6 +17,7 @@ namespace JavaDependencies.Tests
         {
             string projectDir = Directory.CreateTempSubdirectory().FullName;
             Directory.CreateDirectory(Path.Combine(projectDir, "app"));
+            File.Copy(Path.Combine(DataDir, "project", "module-info.class"), Path.Combine(projectDir, "module-info.class"));
             foreach (string file in Directory.GetFiles(Path.Combine(DataDir, "project", "app"), "*.class"))
             {
                 File.Copy(file, Path.Combine(projectDir, "app", Path.GetFileName(file)));
@@ -47,6 +48,8 @@ namespace JavaDependencies.Tests
         {
             string output = Run(CopyProject(), LibraryJar);
 
+            // module-info's pool holds Module and Package entries; reading them in step lets every class be reported.
+            Assert.Contains("Parsing module-info ---\n\nParsing app/", output);
             Assert.Contains("app/Main requires the following classes ---\n    Depends on: com/acme/util/Strings", output);
             Assert.Contains("app/Other requires the following classes ---\n    Depends on: com/acme/io/Reader", output);
             Assert.Contains("com/acme/util/Strings requires the following classes ---\n    Depends on: com/acme/util/Helper", output);
