@@ -59,8 +59,7 @@ namespace JavaDependencies
                         continue;
                     }
                     byte[] buffer = new byte[2048];
-                    string fullPath = Path.Combine(di.FullName, Path.GetFileName(entry.Name));
-                    fullPath = Path.Combine(di.FullName, Path.GetDirectoryName(entry.Name));
+                    string fullPath = Path.Combine(di.FullName, Path.GetDirectoryName(entry.Name));
                     if (!IsInsideDirectory(di.FullName, Path.Combine(fullPath, Path.GetFileName(entry.Name))))
                     {
                         Console.WriteLine("Skipping entry outside " + di.FullName + ": " + entry.Name);

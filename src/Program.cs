@@ -108,9 +108,6 @@ namespace JavaDependencies
                                     {
                                         cf.ReferencedBy.Add(jcf);
                                     }
-                                    double sizeKb = 0;
-                                    if (cf.FileInfo.Exists)
-                                        sizeKb = cf.FileInfo.Length / 1024.0;
                                     Console.Write(" *");
                                     _pendingClassFiles.Add(cf);
                                     _neededClassFiles.Add(classFile, cf);
@@ -138,7 +135,6 @@ namespace JavaDependencies
             Console.WriteLine("\r\n");
             foreach (KeyValuePair<string, JavaClassFile> kvp in _neededClassFiles)
             {
-                string classFile = kvp.Key;
                 JavaClassFile cf = kvp.Value;
                 Console.WriteLine("\r\n" + cf.GetClassName());
                 foreach (JavaClassFile rb in cf.ReferencedBy)
