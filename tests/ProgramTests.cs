@@ -8,14 +8,20 @@ namespace JavaDependencies.Tests
 {
     // Each test starts the built program as its own process: it keeps its state in static fields and unpacks into the one temp/ beside itself.
     // data/library.jar holds the classes compiled from data/library/**/*.java; data/project/**/*.class are compiled from the .java beside them.
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         static readonly string DataDir = Path.Combine(AppContext.BaseDirectory, "data");
         static readonly string LibraryJar = Path.Combine(DataDir, "library.jar");
+        readonly string _tempDir = Directory.CreateTempSubdirectory().FullName;
 
-        static string CopyProject()
+        public void Dispose()
         {
-            string projectDir = Directory.CreateTempSubdirectory().FullName;
+            Directory.Delete(_tempDir, true);
+        }
+
+        string CopyProject()
+        {
+            string projectDir = Path.Combine(_tempDir, "project");
             Directory.CreateDirectory(Path.Combine(projectDir, "app"));
             File.Copy(Path.Combine(DataDir, "project", "module-info.class"), Path.Combine(projectDir, "module-info.class"));
             foreach (string file in Directory.GetFiles(Path.Combine(DataDir, "project", "app"), "*.class"))
@@ -105,7 +111,7 @@ namespace JavaDependencies.Tests
         [Fact]
         public void Unpack_SkipsAJarEntryThatWouldLandOutsideTemp()
         {
-            string jarPath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "evil.jar");
+            string jarPath = Path.Combine(_tempDir, "evil.jar");
             using (ZipOutputStream zip = new ZipOutputStream(File.Create(jarPath)))
             {
                 zip.PutNextEntry(new ZipEntry("../evil.class"));
